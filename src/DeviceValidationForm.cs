@@ -16,15 +16,15 @@ namespace RensaRen.FirmwareFlasher
 {
     internal sealed class DeviceValidationForm : Form
     {
-        private static readonly Color WindowBackground = Color.FromArgb(10, 13, 16);
-        private static readonly Color CardBackground = Color.FromArgb(17, 22, 27);
+        internal static readonly Color WindowBackground = Color.FromArgb(10, 13, 16);
+        internal static readonly Color CardBackground = Color.FromArgb(17, 22, 27);
         private static readonly Color CardBorder = Color.FromArgb(39, 48, 56);
-        private static readonly Color TextPrimary = Color.FromArgb(240, 246, 250);
-        private static readonly Color TextSecondary = Color.FromArgb(145, 157, 168);
-        private static readonly Color Cyan = Color.FromArgb(69, 202, 241);
-        private static readonly Color Green = Color.FromArgb(62, 214, 147);
-        private static readonly Color Yellow = Color.FromArgb(246, 190, 62);
-        private static readonly Color Red = Color.FromArgb(239, 96, 105);
+        internal static readonly Color TextPrimary = Color.FromArgb(240, 246, 250);
+        internal static readonly Color TextSecondary = Color.FromArgb(145, 157, 168);
+        internal static readonly Color Cyan = Color.FromArgb(69, 202, 241);
+        internal static readonly Color Green = Color.FromArgb(62, 214, 147);
+        internal static readonly Color Yellow = Color.FromArgb(246, 190, 62);
+        internal static readonly Color Red = Color.FromArgb(239, 96, 105);
 
         private readonly string portName;
         private readonly PumpProfile expectedPumpProfile;
@@ -332,7 +332,13 @@ namespace RensaRen.FirmwareFlasher
             // mode.
             statusTimer = new System.Windows.Forms.Timer();
             statusTimer.Interval = 500;
-            statusTimer.Tick += delegate { SendCommand("@GET STATUS", false); };
+            // Mono's SerialPort never raises DataReceived, so there each tick reads what has arrived.
+            bool pollReceive = Type.GetType("Mono.Runtime") != null;
+            statusTimer.Tick += delegate
+            {
+                if (pollReceive) SerialDataReceived(serialPort, null);
+                SendCommand("@GET STATUS", false);
+            };
             UpdateAllDeviceButtons();
             // Buttons start disabled. The identity and profile gates open them only after the
             // device has answered.
@@ -1131,7 +1137,7 @@ namespace RensaRen.FirmwareFlasher
         /// "p_limit_raw". The match is case-insensitive and takes the first occurrence. The value
         /// is the run of non-space characters, and a missing key returns empty.
         /// </summary>
-        private static string ReadStatusField(string line, string key)
+        internal static string ReadStatusField(string line, string key)
         {
             Match match = Regex.Match(
                 line,
@@ -1271,7 +1277,7 @@ namespace RensaRen.FirmwareFlasher
             return label;
         }
 
-        private static RoundedPanel CreateCard(Rectangle bounds)
+        internal static RoundedPanel CreateCard(Rectangle bounds)
         {
             return new RoundedPanel
             {
@@ -1282,7 +1288,7 @@ namespace RensaRen.FirmwareFlasher
             };
         }
 
-        private static RoundedButton CreateButton(string text, Color background, Color foreground)
+        internal static RoundedButton CreateButton(string text, Color background, Color foreground)
         {
             return new RoundedButton
             {
@@ -1297,7 +1303,7 @@ namespace RensaRen.FirmwareFlasher
             };
         }
 
-        private static Label CreateLabel(string text, float size, FontStyle style, Color color)
+        internal static Label CreateLabel(string text, float size, FontStyle style, Color color)
         {
             return new Label
             {
