@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -43,6 +44,52 @@ namespace RensaRen.FirmwareFlasher.Tests
                     Assert.False(form.ValidationControlsEnabled);
                 }
             });
+        }
+
+        [Fact]
+        public void Guard2DeviceIsReadOnlyAndTheUsbResetReconnects()
+        {
+            Ui.Run(delegate
+            {
+                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", "--guard2"))
+                using (DeviceValidationForm form = new DeviceValidationForm(device.Port, FirmwareBundle.PumpV2))
+                {
+                    form.Show();
+                    Ui.WaitFor(() => Ui.Find<Button>(form, "重启进入验证") != null, "the GUARD=2 state");
+                    Assert.False(form.ValidationControlsEnabled);
+                    Ui.Click(form, "重启进入验证");
+                    Ui.WaitFor(() => Ui.Find<Label>(form, "设备仍为 GUARD=2") != null, "the reconnect after the reset");
+                    Assert.Equal(2, device.Log.Split('\n').Count(line => line.Trim() == "< @HELLO"));
+                    Assert.DoesNotContain("< @OUT", device.Log);
+                }
+            });
+        }
+
+        [Fact]
+        public void HeatingPausesOnASensorError()
+        {
+            Ui.Run(delegate
+            {
+                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", "--sensor-fault bottle"))
+                using (DeviceValidationForm form = new DeviceValidationForm(device.Port, FirmwareBundle.PumpV2))
+                {
+                    form.Show();
+                    Ui.WaitFor(() => form.ValidationControlsEnabled, "the profile gate");
+                    Ui.Click(form, "瓶内加热");
+                    Ui.WaitFor(() => Ui.Find<RichTextBox>(form, box => true).Text.Contains("瓶内测温异常，瓶内加热验证已暂停：open"), "the heater to pause");
+                    Assert.Contains("< @HEAT B_EN=0 B_SET=40 T_EN=0 T_SET=38", device.Log.Substring(device.Log.IndexOf("< @HEAT B_EN=1", StringComparison.Ordinal)));
+                }
+            });
+        }
+
+        [Fact]
+        public void UsbResetPulsesEnWithoutEnteringDownloadMode()
+        {
+            List<string> steps = new List<string>();
+            UsbVerificationReset.Run(value => steps.Add("DTR=" + value), value => steps.Add("RTS=" + value), milliseconds => steps.Add("sleep"));
+            Assert.DoesNotContain("DTR=True", steps);
+            Assert.Equal(new[] { "RTS=True", "RTS=False" }, steps.Where(step => step.StartsWith("RTS", StringComparison.Ordinal)));
+            Assert.Equal("sleep", steps.Last());
         }
 
         [Fact]
