@@ -10,75 +10,68 @@ namespace RensaRen.FirmwareFlasher.Tests
     {
         private const string OtherBuild = "--build 2026.01.01-other";
 
-        [Fact]
-        public void ValidationRunsAnOutputAndPausesInflateAtThePressureLimit()
+        private static void RunValidation(string options, Action<DeviceStandIn, DeviceValidationForm> test)
         {
             Ui.Run(delegate
             {
-                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", "--pump V2"))
+                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", options))
                 using (DeviceValidationForm form = new DeviceValidationForm(device.Port, FirmwareBundle.PumpV2))
                 {
                     form.Show();
-                    Ui.WaitFor(() => Ui.Find<Label>(form, label => label.Text.Contains("泵型标定已确认")) != null, "the profile gate");
-                    Ui.Click(form, "充气气路（阀 1）");
-                    Assert.StartsWith("充气气路（阀 1）\r\n运行中", Ui.Find<Button>(form, "充气气路").Text);
-                    Ui.WaitFor(() => Ui.Find<RichTextBox>(form, box => true).Text.Contains("充气验证已自动暂停"), "inflate to pause at the limit");
-                    Assert.Contains("< @OUT AIR=80 VAC=0 OIL=0 VALVE=1 VALVE2=0", device.Log);
-                    Assert.NotNull(Ui.Find<Label>(form, label => label.Text.StartsWith("气压\r\n12", StringComparison.Ordinal)));
-                    Assert.StartsWith("充气气路（阀 1）\r\n已暂停", Ui.Find<Button>(form, "充气气路").Text);
+                    test(device, form);
                 }
+            });
+        }
+
+        [Fact]
+        public void ValidationRunsAnOutputAndPausesInflateAtThePressureLimit()
+        {
+            RunValidation("--pump V2", delegate(DeviceStandIn device, DeviceValidationForm form)
+            {
+                Ui.WaitFor(() => Ui.Find<Label>(form, label => label.Text.Contains("泵型标定已确认")) != null, "the profile gate");
+                Ui.Click(form, "充气气路（阀 1）");
+                Assert.StartsWith("充气气路（阀 1）\r\n运行中", Ui.Find<Button>(form, "充气气路").Text);
+                Ui.WaitFor(() => Ui.Find<RichTextBox>(form, box => true).Text.Contains("充气验证已自动暂停"), "inflate to pause at the limit");
+                Assert.Contains("< @OUT AIR=80 VAC=0 OIL=0 VALVE=1 VALVE2=0", device.Log);
+                Assert.NotNull(Ui.Find<Label>(form, label => label.Text.StartsWith("气压\r\n12", StringComparison.Ordinal)));
+                Assert.StartsWith("充气气路（阀 1）\r\n已暂停", Ui.Find<Button>(form, "充气气路").Text);
             });
         }
 
         [Fact]
         public void ValidationKeepsOutputsShutForAnotherPumpProfile()
         {
-            Ui.Run(delegate
+            RunValidation("--pump V1", delegate(DeviceStandIn device, DeviceValidationForm form)
             {
-                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", "--pump V1"))
-                using (DeviceValidationForm form = new DeviceValidationForm(device.Port, FirmwareBundle.PumpV2))
-                {
-                    form.Show();
-                    Ui.WaitFor(() => Ui.Find<Label>(form, "泵型标定不一致") != null, "the refused gate");
-                    Assert.False(Ui.Find<Button>(form, "充气气路").Enabled);
-                    Assert.False(form.ValidationControlsEnabled);
-                }
+                Ui.WaitFor(() => Ui.Find<Label>(form, "泵型标定不一致") != null, "the refused gate");
+                Assert.False(Ui.Find<Button>(form, "充气气路").Enabled);
+                Assert.False(form.ValidationControlsEnabled);
             });
         }
 
         [Fact]
         public void Guard2DeviceIsReadOnlyAndTheUsbResetReconnects()
         {
-            Ui.Run(delegate
+            RunValidation("--guard2", delegate(DeviceStandIn device, DeviceValidationForm form)
             {
-                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", "--guard2"))
-                using (DeviceValidationForm form = new DeviceValidationForm(device.Port, FirmwareBundle.PumpV2))
-                {
-                    form.Show();
-                    Ui.WaitFor(() => Ui.Find<Button>(form, "重启进入验证") != null, "the GUARD=2 state");
-                    Assert.False(form.ValidationControlsEnabled);
-                    Ui.Click(form, "重启进入验证");
-                    Ui.WaitFor(() => Ui.Find<Label>(form, "设备仍为 GUARD=2") != null, "the reconnect after the reset");
-                    Assert.Equal(2, device.Log.Split('\n').Count(line => line.Trim() == "< @HELLO"));
-                    Assert.DoesNotContain("< @OUT", device.Log);
-                }
+                Ui.WaitFor(() => Ui.Find<Button>(form, "重启进入验证") != null, "the GUARD=2 state");
+                Assert.False(form.ValidationControlsEnabled);
+                Ui.Click(form, "重启进入验证");
+                Ui.WaitFor(() => Ui.Find<Label>(form, "设备仍为 GUARD=2") != null, "the reconnect after the reset");
+                Assert.Equal(2, device.Log.Split('\n').Count(line => line.Trim() == "< @HELLO"));
+                Assert.DoesNotContain("< @OUT", device.Log);
             });
         }
 
         [Fact]
         public void HeatingPausesOnASensorError()
         {
-            Ui.Run(delegate
+            RunValidation("--sensor-fault bottle", delegate(DeviceStandIn device, DeviceValidationForm form)
             {
-                using (DeviceStandIn device = new DeviceStandIn("/dev/ttyUSB44", "--sensor-fault bottle"))
-                using (DeviceValidationForm form = new DeviceValidationForm(device.Port, FirmwareBundle.PumpV2))
-                {
-                    form.Show();
-                    Ui.WaitFor(() => form.ValidationControlsEnabled, "the profile gate");
-                    Ui.Click(form, "瓶内加热");
-                    Ui.WaitFor(() => Ui.Find<RichTextBox>(form, box => true).Text.Contains("瓶内测温异常，瓶内加热验证已暂停：open"), "the heater to pause");
-                    Assert.Contains("< @HEAT B_EN=0 B_SET=40 T_EN=0 T_SET=38", device.Log.Substring(device.Log.IndexOf("< @HEAT B_EN=1", StringComparison.Ordinal)));
-                }
+                Ui.WaitFor(() => form.ValidationControlsEnabled, "the profile gate");
+                Ui.Click(form, "瓶内加热");
+                Ui.WaitFor(() => Ui.Find<RichTextBox>(form, box => true).Text.Contains("瓶内测温异常，瓶内加热验证已暂停：open"), "the heater to pause");
+                Assert.Contains("< @HEAT B_EN=0 B_SET=40 T_EN=0 T_SET=38", device.Log.Substring(device.Log.IndexOf("< @HEAT B_EN=1", StringComparison.Ordinal)));
             });
         }
 
