@@ -102,8 +102,6 @@ namespace RensaRen.FirmwareFlasher
             FormClosing += delegate { CloseSerial(); };
         }
 
-        protected bool IdentityVerified { get { return identityVerified; } }
-
         /// <summary>
         /// Runs when the action button is pressed, after the identity was confirmed.
         /// </summary>
@@ -127,7 +125,15 @@ namespace RensaRen.FirmwareFlasher
         protected void SendCommand(string command)
         {
             if (serialPort == null || !serialPort.IsOpen) return;
-            serialPort.Write(command + "\n");
+            try
+            {
+                serialPort.Write(command + "\n");
+            }
+            catch (Exception exception)
+            {
+                HandleSerialFailure(exception.Message);
+                return;
+            }
             if (command != "@GET STATUS") AppendLog("发送：" + command);
         }
 
@@ -156,6 +162,7 @@ namespace RensaRen.FirmwareFlasher
                 await Task.Delay(700);
                 if (IsDisposed || serialPort == null) return;
                 SendCommand("@HELLO");
+                if (serialPort == null) return;
                 pollTimer.Start();
                 SetState("已连接 " + portName + "，正在核对固件身份", DeviceValidationForm.Yellow);
             }
@@ -177,9 +184,7 @@ namespace RensaRen.FirmwareFlasher
             }
             catch (Exception exception)
             {
-                CloseSerial();
-                ActionButton.Enabled = false;
-                SetState("串口连接中断：" + exception.Message, DeviceValidationForm.Red);
+                HandleSerialFailure(exception.Message);
                 return;
             }
             receiveBuffer.Append(chunk);
@@ -217,6 +222,15 @@ namespace RensaRen.FirmwareFlasher
             {
                 SetState("固件身份不一致：设备 " + (build.Length == 0 ? "未知" : build) + "，需要 " + ExpectedBuild + "；请先刷入内置固件", DeviceValidationForm.Red);
             }
+        }
+
+        private void HandleSerialFailure(string message)
+        {
+            CloseSerial();
+            identityVerified = false;
+            ActionButton.Enabled = false;
+            SetState("串口连接中断：" + message, DeviceValidationForm.Red);
+            AppendLog("串口连接中断：" + message);
         }
 
         private void CloseSerial()

@@ -17,7 +17,7 @@ namespace RensaRen.FirmwareFlasher
     internal sealed class DeviceValidationForm : Form
     {
         internal static readonly Color WindowBackground = Color.FromArgb(10, 13, 16);
-        internal static readonly Color CardBackground = Color.FromArgb(17, 22, 27);
+        private static readonly Color CardBackground = Color.FromArgb(17, 22, 27);
         private static readonly Color CardBorder = Color.FromArgb(39, 48, 56);
         internal static readonly Color TextPrimary = Color.FromArgb(240, 246, 250);
         internal static readonly Color TextSecondary = Color.FromArgb(145, 157, 168);
