@@ -179,7 +179,8 @@ namespace RensaRen.FirmwareFlasher
             string chunk;
             try
             {
-                if (serialPort == null || !serialPort.IsOpen) return;
+                // Under Mono, ReadExisting waits for a byte when nothing has arrived.
+                if (serialPort == null || !serialPort.IsOpen || serialPort.BytesToRead == 0) return;
                 chunk = serialPort.ReadExisting();
             }
             catch (Exception exception)

@@ -336,7 +336,7 @@ namespace RensaRen.FirmwareFlasher
             bool pollReceive = Type.GetType("Mono.Runtime") != null;
             statusTimer.Tick += delegate
             {
-                if (pollReceive) SerialDataReceived(serialPort, null);
+                if (pollReceive && SerialHasInput()) SerialDataReceived(serialPort, null);
                 SendCommand("@GET STATUS", false);
             };
             UpdateAllDeviceButtons();
@@ -934,6 +934,19 @@ namespace RensaRen.FirmwareFlasher
         private bool SerialIsOpen()
         {
             lock (serialSync) { return serialPort != null && serialPort.IsOpen; }
+        }
+
+        /// <summary>
+        /// True when the open port has bytes to read; under Mono, ReadExisting waits for a byte
+        /// when nothing has arrived. A failed query also returns true, so the read reports it.
+        /// </summary>
+        private bool SerialHasInput()
+        {
+            lock (serialSync)
+            {
+                try { return serialPort != null && serialPort.IsOpen && serialPort.BytesToRead > 0; }
+                catch (IOException) { return true; }
+            }
         }
 
         private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)

@@ -116,6 +116,7 @@ namespace RensaRen.FirmwareFlasher.Tests
                 {
                     form.Show();
                     Ui.WaitFor(() => Ui.Find<Button>(form, "重置 WiFi 并开启配网").Enabled, "the identity check");
+                    Ui.Pump(1000);
                     Ui.Click(form, "重置 WiFi 并开启配网");
                     Ui.WaitFor(() => Ui.Find<Label>(form, "WiFi 已重置") != null, "the reset answer");
                     Assert.Contains("http://192.168.69.1", Ui.Find<Label>(form, "WiFi 已重置").Text);
@@ -137,6 +138,7 @@ namespace RensaRen.FirmwareFlasher.Tests
                         {
                             form.Show();
                             Ui.WaitFor(() => Ui.Find<Label>(form, "固件身份不一致") != null, "the refused identity");
+                            Ui.Pump(1000);
                             Assert.False(Ui.Find<Control>(form, control => control is RoundedButton && control.Text.StartsWith("关闭", StringComparison.Ordinal) == false).Enabled);
                             form.Close();
                         }
