@@ -549,8 +549,8 @@ namespace RensaRen.FirmwareFlasher
             if (!validationIdentityVerified || !validationLegacyConfirmed
                 || validationGuard2Blocked || !validationFrequencyVerified)
                 return;
-            // The baseline (STOP, heaters off, DIY off, RESUME) goes out once per connection, on
-            // the first accepted click. ConnectDevice clears the flag.
+            // The baseline (STOP, heaters off, DIY off, RESUME) goes out on the first accepted
+            // click after connecting or pausing all. ConnectDevice and PauseAllOutputs clear the flag.
             if (!validationOutputsPrepared)
             {
                 // 打开串口或切换验证模式后先强制进入空输出基线，避免残留的
@@ -709,6 +709,7 @@ namespace RensaRen.FirmwareFlasher
                 SendCommand(DeviceValidationCommands.Heat(false, false), false);
                 SendCommand(DeviceValidationCommands.Diy(false), false);
                 SendCommand("@STOP", false);
+                validationOutputsPrepared = false;
             }
             UpdateAllDeviceButtons();
             if (writeLog)

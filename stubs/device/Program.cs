@@ -92,6 +92,7 @@ internal static class Program
     /// <summary>
     /// Moves the readings on by the time since the last line: AIR with VALVE=1 inflates, VAC with
     /// VALVE2=1 deflates, and each heater approaches its setpoint while on, the room otherwise.
+    /// After @STOP every output stays off until @RESUME.
     /// </summary>
     private static void Advance(double seconds, string fault)
     {
@@ -113,7 +114,7 @@ internal static class Program
     {
         int value;
         if (key == "OIL") key = "OUT.OIL";
-        return outputs.TryGetValue(key, out value) ? value : 0;
+        return !paused && outputs.TryGetValue(key, out value) ? value : 0;
     }
 
     private static void Reply(string line)

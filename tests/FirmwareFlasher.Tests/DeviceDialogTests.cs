@@ -39,6 +39,19 @@ namespace RensaRen.FirmwareFlasher.Tests
         }
 
         [Fact]
+        public void AnOutputRunAfterPauseAllResumesTheDevice()
+        {
+            RunValidation("--pump V2", delegate(DeviceStandIn device, DeviceValidationForm form)
+            {
+                Ui.WaitFor(() => form.ValidationControlsEnabled, "the profile gate");
+                Ui.Click(form, "瓶内加热");
+                Ui.Click(form, "暂停全部验证输出");
+                Ui.Click(form, "瓶内加热");
+                Ui.WaitFor(() => Ui.Find<Label>(form, label => label.Text.StartsWith("瓶内温度\r\n26", StringComparison.Ordinal)) != null, "the bottle to warm");
+            });
+        }
+
+        [Fact]
         public void ValidationKeepsOutputsShutForAnotherPumpProfile()
         {
             RunValidation("--pump V1", delegate(DeviceStandIn device, DeviceValidationForm form)
