@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Reflection;
-using System.Resources;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
