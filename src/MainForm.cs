@@ -51,7 +51,6 @@ namespace RensaRen.FirmwareFlasher
         private bool resourcesReady;
         private bool isFlashing;
         private string resourceDirectory;
-        private Process activeProcess;
         private int highestProgress;
 
         public MainForm()
@@ -507,7 +506,6 @@ namespace RensaRen.FirmwareFlasher
                 // The directory is copied and the field is cleared before cleanup, so
                 // MainFormClosing cannot clean the same session a second time. A failed removal is
                 // left to PurgeStaleSessions, which runs at the next start and again on close.
-                activeProcess = null;
                 string cleanupDirectory = resourceDirectory;
                 resourceDirectory = null;
                 if (!String.IsNullOrEmpty(cleanupDirectory))
@@ -583,12 +581,10 @@ namespace RensaRen.FirmwareFlasher
                 };
                 process.OutputDataReceived += receive;
                 process.ErrorDataReceived += receive;
-                activeProcess = process;
                 AppendLog("运行 esptool，波特率 " + baud);
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                process.WaitForExit();
                 process.WaitForExit();
 
                 FlashResult result = new FlashResult();
