@@ -259,9 +259,9 @@ namespace RensaRen.FirmwareFlasher
             // UpdateLubricantPwmPresentation maps it into the expected minimum–maximum PWM.
             lubricantPwmSlider = new TrackBar();
             lubricantPwmSlider.Bounds = new Rectangle(12, 332, 714, 42);
-            lubricantPwmSlider.Minimum = 1;
-            lubricantPwmSlider.Maximum = 100;
-            lubricantPwmSlider.Value = 35;
+            lubricantPwmSlider.Minimum = DeviceValidationCommands.LubricantMinimumPercent;
+            lubricantPwmSlider.Maximum = DeviceValidationCommands.LubricantMaximumPercent;
+            lubricantPwmSlider.Value = DeviceValidationCommands.LubricantTestPercent;
             lubricantPwmSlider.TickFrequency = 10;
             lubricantPwmSlider.SmallChange = 1;
             lubricantPwmSlider.LargeChange = 5;
@@ -485,10 +485,9 @@ namespace RensaRen.FirmwareFlasher
                 connectionState.Text = "正在通过 USB 重启设备并核验；已保存的零点保留";
                 connectionState.ForeColor = Yellow;
                 AppendLog("用户请求重启进入验证：停止当前输出，不擦除固件或已保存零点。");
-                Action nativeReset = ResetDeviceOverUsb;
                 // The reset calls Thread.Sleep, so it runs on a pool thread to keep the UI
                 // responsive.
-                await Task.Run(nativeReset);
+                await Task.Run(ResetDeviceOverUsb);
                 await ConnectDevice();
             }
             catch (Exception exception)
